@@ -60,25 +60,17 @@ namespace KNmRprcoBD
                 // without the exception type name.
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
-                // Reconnect and log in again, then retry once; a second failure is not caught here
-                // and reaches the caller as a raw exception.
+                // Reconnect and log in again, but do not send the delta again: the server may
+                // already have applied it.
                 InicializaServer();
-                object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                    return DBNull.Value;
-                else
-                    return result;
+                throw new COMException(ex.GetType().FullName + this.Message);
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                    return DBNull.Value;
-                else
-                    return result;
+                throw new COMException(ex.GetType().FullName + this.Message);
             }
             catch (Exception ex)
             {
@@ -305,18 +297,17 @@ namespace KNmRprcoBD
             }
             catch (CommunicationException ex)
             {
-                // Transport failures are returned as result 0 with the message in p_txtError
-                // rather than thrown, so InicializaServer does not see them as errors and goes on
-                // to retry the call.
+                // Transport failures are returned as result 1, a failed login, with the message in
+                // p_txtError rather than thrown, so InicializaServer reports them.
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -507,25 +498,17 @@ namespace KNmRprcoBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
-                // Reconnects and runs the same SQL once more, so a statement that reached the
-                // server before the failure may run twice.
+                // Reconnects, but does not run the SQL again: a statement that reached the server
+                // before the failure may already have run.
                 InicializaServer();
-                object[] myData = (object[])pDataIN;
-                object[] data_out;
-                int result = this.com.EjecutarSQL(myData, out data_out, out pStError);
-                pDataOUT = data_out;
-                return result;
+                throw new COMException(ex.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] myData = (object[])pDataIN;
-                object[] data_out;
-                int result = this.com.EjecutarSQL(myData, out data_out, out pStError);
-                pDataOUT = data_out;
-                return result;
+                throw new COMException(ex.GetType().FullName + "  " + this.Message);
             }
             catch (Exception ex)
             {
@@ -549,13 +532,15 @@ namespace KNmRprcoBD
         }
 
         /// <summary>
-        /// Stores the arguments for later reconnects, then creates a new channel; the old channel
-        /// is neither closed nor aborted here.
+        /// Stores the arguments for later reconnects, then aborts the old channel, which may be
+        /// faulted, and creates a new one.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (this.com != null)
+                ((System.ServiceModel.IClientChannel)this.com).Abort();
             this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRprcoWCF>(valueA, valueB).Channel;
         }
 

@@ -4,6 +4,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
 using KNmRprcoBD;
 using Midas;
 using Xunit;
@@ -31,6 +33,36 @@ namespace KNmRprcoBD.Tests
         {
             Host.Close();
             Host = AppServer.Program.Start(Port);
+        }
+
+        /// <summary>
+        /// Drops the session's connection once, after the server has run the operation and before
+        /// it replies.
+        /// </summary>
+        public void DropReplyOnce(string operation)
+        {
+            foreach (ChannelDispatcher channel in Host.ChannelDispatchers)
+                foreach (EndpointDispatcher endpoint in channel.Endpoints)
+                    endpoint.DispatchRuntime.MessageInspectors.Add(new DropReply { Operation = operation });
+        }
+
+        private class DropReply : IDispatchMessageInspector
+        {
+            public string Operation;
+
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                return null;
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState)
+            {
+                if (OperationContext.Current.IncomingMessageHeaders.Action.EndsWith("/" + Operation))
+                {
+                    Operation = null;
+                    OperationContext.Current.Channel.Abort();
+                }
+            }
         }
 
         public void Dispose()
@@ -74,7 +106,7 @@ namespace KNmRprcoBD.Tests
                 // Under Mono the channel connects in Set_Appserver, so the transport fails at a
                 // login only once the server has gone away after the channel was made.
                 fixture.Restart();
-                Assert.Equal(0, server.ProgramLogin(new object[] { "ADMIN", "admin123" }, out data, out error));
+                Assert.Equal(1, server.ProgramLogin(new object[] { "ADMIN", "admin123" }, out data, out error));
                 Assert.Equal("The operation has timed out.", error);
             }
         }
@@ -166,9 +198,14 @@ namespace KNmRprcoBD.Tests
                 object[] rows = (object[])((IAppServer)server).AS_GetRecords("EMPRESAS", -1, out count, 0, null, ref parameters, ref owner);
                 Assert.Equal(new object[] { "001", "Empresa Principal" }, (object[])rows[0]);
 
-                fixture.Restart();
-                Assert.Equal(0, server.EjecutarSQL(new object[] { "SELECT NOMBRE FROM USUARIOS WHERE USUARIO = ?", "JPEREZ" }, out data, out error));
-                Assert.Equal("Juan Perez", ((object[])((object[])data)[0])[0]);
+                // A change whose reply is lost is not run again: the call reconnects and reports it.
+                fixture.DropReplyOnce("EjecutarSQL");
+                Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "INSERT INTO RMT (DATOS) VALUES ('sin respuesta')" }, out data, out error));
+                fixture.DropReplyOnce("AS_ApplyUpdates");
+                object delta = new object[] { new object[] { null, "sin respuesta" } };
+                Assert.Throws<COMException>(() => ((IAppServer)server).AS_ApplyUpdates("RMT", delta, 0, out count, ref owner));
+                Assert.Equal(0, server.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM RMT WHERE DATOS = 'sin respuesta'" }, out data, out error));
+                Assert.Equal(2L, ((object[])((object[])data)[0])[0]);
 
                 fixture.Restart();
                 COMException ex = Assert.Throws<COMException>(() => server.Generic(new object[] { "SELECT 1" }, out data));
