@@ -36,18 +36,19 @@ namespace KNmRprcoBD.Tests
         }
 
         /// <summary>
-        /// Drops the session's connection once, after the server has run the operation and before
-        /// it replies.
+        /// Loses the reply of the operation: once the server has run it, a new server takes the
+        /// port and the session is dropped.
         /// </summary>
-        public void DropReplyOnce(string operation)
+        public void LoseReplyOf(string operation)
         {
             foreach (ChannelDispatcher channel in Host.ChannelDispatchers)
                 foreach (EndpointDispatcher endpoint in channel.Endpoints)
-                    endpoint.DispatchRuntime.MessageInspectors.Add(new DropReply { Operation = operation });
+                    endpoint.DispatchRuntime.MessageInspectors.Add(new LoseReply { Fixture = this, Operation = operation });
         }
 
-        private class DropReply : IDispatchMessageInspector
+        private class LoseReply : IDispatchMessageInspector
         {
+            public ServerFixture Fixture;
             public string Operation;
 
             public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
@@ -57,11 +58,13 @@ namespace KNmRprcoBD.Tests
 
             public void BeforeSendReply(ref Message reply, object correlationState)
             {
-                if (OperationContext.Current.IncomingMessageHeaders.Action.EndsWith("/" + Operation))
-                {
-                    Operation = null;
-                    OperationContext.Current.Channel.Abort();
-                }
+                if (!OperationContext.Current.IncomingMessageHeaders.Action.EndsWith("/" + Operation))
+                    return;
+                // The new server listens before the session drops, so the reconnect finds it.
+                foreach (ChannelDispatcherBase channel in Fixture.Host.ChannelDispatchers)
+                    channel.Listener.Close();
+                Fixture.Host = AppServer.Program.Start(Fixture.Port);
+                OperationContext.Current.Channel.Abort();
             }
         }
 
@@ -71,16 +74,20 @@ namespace KNmRprcoBD.Tests
         }
     }
 
-    public class KNmRprcoTests : IClassFixture<ServerFixture>
+    /// <summary>
+    /// Each test has its own server: under Mono a server can lose a connection that comes just
+    /// after another one closed.
+    /// </summary>
+    public class KNmRprcoTests : IDisposable
     {
-        private readonly ServerFixture fixture;
+        private readonly ServerFixture fixture = new ServerFixture();
         private object data, owner;
         private string error;
         private int count;
 
-        public KNmRprcoTests(ServerFixture fixture)
+        public void Dispose()
         {
-            this.fixture = fixture;
+            fixture.Dispose();
         }
 
         /// <summary>
@@ -199,9 +206,9 @@ namespace KNmRprcoBD.Tests
                 Assert.Equal(new object[] { "001", "Empresa Principal" }, (object[])rows[0]);
 
                 // A change whose reply is lost is not run again: the call reconnects and reports it.
-                fixture.DropReplyOnce("EjecutarSQL");
+                fixture.LoseReplyOf("EjecutarSQL");
                 Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "INSERT INTO RMT (DATOS) VALUES ('sin respuesta')" }, out data, out error));
-                fixture.DropReplyOnce("AS_ApplyUpdates");
+                fixture.LoseReplyOf("AS_ApplyUpdates");
                 object delta = new object[] { new object[] { null, "sin respuesta" } };
                 Assert.Throws<COMException>(() => ((IAppServer)server).AS_ApplyUpdates("RMT", delta, 0, out count, ref owner));
                 Assert.Equal(0, server.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM RMT WHERE DATOS = 'sin respuesta'" }, out data, out error));
