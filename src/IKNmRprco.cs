@@ -12,7 +12,7 @@ namespace KNmRprcoBD
     [GuidAttribute("4F91551A-DF34-4C6A-92B8-293426124596")]
     public interface IKNmRprco
     {
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(string host, string port);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 

@@ -37,8 +37,8 @@ namespace KNmRprcoBD
         /// Last endpoint arguments, replayed by InicializaServer; both stay null until
         /// Set_Appserver has run.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         /// <summary>
         /// A null result is mapped to DBNull.Value because COM callers expect a variant rather than
@@ -524,7 +524,7 @@ namespace KNmRprcoBD
         {
             // Must come before the login, because ProgramLogin uses the new channel that this call
             // creates.
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_host, g_port);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -535,13 +535,13 @@ namespace KNmRprcoBD
         /// Stores the arguments for later reconnects, then aborts the old channel, which may be
         /// faulted, and creates a new one.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (this.com != null)
                 ((System.ServiceModel.IClientChannel)this.com).Abort();
-            this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRprcoWCF>(valueA, valueB).Channel;
+            this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRprcoWCF>(host, port).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e)
