@@ -20,7 +20,7 @@ namespace KNmRprcoBD
         /// Replaced wholesale by Set_Appserver, including during reconnects, so never cache this
         /// reference outside the class.
         /// </summary>
-        private KNmRprcoBD.ServiceReference.IKNmRprcoWCF com;
+        private ServiceReference.IKNmRprcoWCF com;
         /// <summary>
         /// Shown to the caller instead of the transport's own text when a timeout or lost
         /// connection is not retried.
@@ -95,7 +95,7 @@ namespace KNmRprcoBD
                 Params = "";
             }
             object[] objArray;
-            if ((Params is object[]) && !(Params is DBNull))
+            if (Params is object[])
             {
                 objArray = (object[])Params;
             }
@@ -436,8 +436,7 @@ namespace KNmRprcoBD
             try
             {
                 object[] myData = (object[])pDataIN;
-                int result = this.com.GenerarRMT(myData);
-                return result;
+                return this.com.GenerarRMT(myData);
             }
             catch (FaultException ex)
             {
@@ -540,7 +539,7 @@ namespace KNmRprcoBD
             g_host = host;
             g_port = port;
             if (this.com != null)
-                ((System.ServiceModel.IClientChannel)this.com).Abort();
+                ((IClientChannel)this.com).Abort();
             this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRprcoWCF>(host, port).Channel;
         }
 
@@ -555,13 +554,13 @@ namespace KNmRprcoBD
             if (com != null)
             {
                 // A faulted channel is aborted, since Close on a faulted WCF channel throws.
-                if (((System.ServiceModel.IClientChannel)com).State == CommunicationState.Faulted)
+                if (((IClientChannel)com).State == CommunicationState.Faulted)
                 {
-                    ((System.ServiceModel.IClientChannel)com).Abort();
+                    ((IClientChannel)com).Abort();
                 }
                 else
                 {
-                    ((System.ServiceModel.ICommunicationObject)(com)).Close();
+                    ((ICommunicationObject)com).Close();
                 }
             }
         }
